@@ -14,7 +14,7 @@ namespace UnityEngine
         /// <summary>Raised by NewWorld, so other stand-ins drop what they held from the old world.</summary>
         public static event Action WorldCleared;
 
-        /// <summary>Destroys every live object and sets the clock back to zero.</summary>
+        /// <summary>Destroys every live object (materials and shaders too) and sets the clock back to zero.</summary>
         public static void NewWorld()
         {
             foreach (Object obj in s_live.ToArray())
@@ -24,6 +24,7 @@ namespace UnityEngine
                     Object.DestroyImmediate(go);
                 }
             }
+            s_live.ForEach(obj => obj.m_destroyed = true);
             s_live.Clear();
             Time.time = 0f;
             Time.deltaTime = 0f;
