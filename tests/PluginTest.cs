@@ -56,8 +56,5 @@ namespace HarvestTurrets.Tests
         }
 
         protected static GameObject Prefab(string name) => PrefabManager.Instance.GetPrefab(name);
-
-        protected static TreeBase Tree(Vector3 position, float health = 100f) =>
-            GameWorld.Thing<TreeBase>("Tree", position, "static_solid", health);
     }
 }
