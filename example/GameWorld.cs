@@ -58,11 +58,12 @@ namespace HarvestTurrets.Example
             return turret;
         }
 
-        /// <summary>An item: its drop, a model of the given length, a collider, a rigidbody and LODs.</summary>
+        /// <summary>An item: its drop and network view, a model of the given length, a collider, a rigidbody and LODs.</summary>
         public static GameObject Item(string name, float length = 1f)
         {
             GameObject item = Prefab(name);
             item.AddComponent<ItemDrop>();
+            item.AddComponent<ZNetView>();
             item.AddComponent<BoxCollider>();
             item.AddComponent<Rigidbody>();
             item.AddComponent<LODGroup>();

@@ -410,7 +410,8 @@ namespace HarvestTurrets
                 return;
             }
 
-            if (IsTargetValid(m_target))
+            if (IsTargetValid(m_target) && (Kind != HarvestKind.Hunt ||
+                (GetAimPoint(m_target) - transform.position).sqrMagnitude < cfg.Range.Value * cfg.Range.Value))
             {
                 return;
             }

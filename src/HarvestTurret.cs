@@ -252,13 +252,17 @@ namespace HarvestTurrets
             GameObject bolt;
             if (prefab != null)
             {
+                // The copy is only a visual, so its network view must not register it as a
+                // networked object.
+                ZNetView.m_forceDisableInit = true;
                 bolt = Instantiate(prefab);
-                bolt.SetActive(false);
+                ZNetView.m_forceDisableInit = false;
                 bolt.name = "HarvestThrow";
                 StripToVisual(bolt);
                 bolt.transform.SetParent(null, true);
                 // Hunt throws are scaled so their longest side is 2.2 m, and axes and pickaxes to
-                // 1.7 m.
+                // 1.7 m. The copy stays active until below, as an inactive one has empty renderer
+                // bounds.
                 FitWorldSize(bolt, Kind == HarvestKind.Hunt ? 2.2f : 1.7f);
             }
             else
@@ -633,12 +637,14 @@ namespace HarvestTurrets
 
         private void ValidateTarget(TurretSettings cfg)
         {
-            // Only validity is rechecked here. Distance is checked only when a target is acquired.
+            // Validity is rechecked here, and a creature's distance. Trees and rocks don't move, so
+            // their distance is checked only when they are acquired.
             if (m_target == null)
                 return;
 
-            // Keep the target on the tree/rock we were harvesting.
-            if (IsTargetValid(m_target))
+            // Keep the target on the tree/rock we were harvesting, or a creature still in range.
+            if (IsTargetValid(m_target) && (Kind != HarvestKind.Hunt ||
+                (GetAimPoint(m_target) - transform.position).sqrMagnitude < cfg.Range.Value * cfg.Range.Value))
                 return;
 
             Log("lost target " + Label(m_target));

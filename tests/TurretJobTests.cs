@@ -71,6 +71,22 @@ namespace HarvestTurrets.Tests
         }
 
         [Fact]
+        public void Huntsman_DropsACreatureThatFleesOutOfRange()
+        {
+            StartInWorld();
+            GameWorld.Place("TurretHarvestHuntsman", Vector3.zero);
+            Character deer = GameWorld.Thing<Character>("Deer", new Vector3(0f, 1.5f, 10f), "character", 150f);
+
+            EngineLoop.Step(0.05f);
+            Assert.Contains("acquired Deer", Log);
+            deer.transform.position = new Vector3(0f, 1.5f, 60f);
+            EngineLoop.Run(5f);
+
+            Assert.Contains("lost target Deer", Log);
+            Assert.Equal(150f, deer.m_health);
+        }
+
+        [Fact]
         public void Huntsman_FollowsItsOptions_AndNeverTakesTheDeadOrThePlayersFaction()
         {
             StartInWorld();
@@ -205,8 +221,8 @@ namespace HarvestTurrets.Tests
             Assert.Empty(bolt.GetComponentsInChildren<Collider>(true));
             Assert.Empty(bolt.GetComponentsInChildren<Rigidbody>(true));
             Assert.Empty(bolt.GetComponentsInChildren<LODGroup>(true));
-            Bounds size = bolt.GetComponentInChildren<Renderer>(true).bounds;
-            Assert.Equal(1.7f, Mathf.Max(size.size.x, Mathf.Max(size.size.y, size.size.z)), 3);
+            Assert.DoesNotContain(ZNetScene.instance.m_networkedObjects, name => name.StartsWith("AxeBronze"));
+            Assert.Equal(Vector3.one * 1.7f, bolt.transform.localScale);
 
             EngineLoop.Run(0.6f);
             Assert.True(bolt.activeSelf);

@@ -9,6 +9,10 @@ public class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
 
+    /// <summary>Stand-in only: the name of each object a ZNetView registered. The game keeps such an
+    /// object after its view is gone and spawns it again.</summary>
+    public readonly List<string> m_networkedObjects = new List<string>();
+
     private void Awake() => instance = this;
 
     private void OnDestroy()
@@ -56,7 +60,18 @@ public class ItemDrop : MonoBehaviour
 
 public class ZNetView : MonoBehaviour
 {
+    /// <summary>While set, a view that wakes does not register its object.</summary>
+    public static bool m_forceDisableInit;
+
     private bool m_owner = true;
+
+    private void Awake()
+    {
+        if (!m_forceDisableInit && ZNetScene.instance != null)
+        {
+            ZNetScene.instance.m_networkedObjects.Add(name);
+        }
+    }
 
     /// <summary>False once the object is destroyed.</summary>
     public bool IsValid() => this != null;

@@ -9,8 +9,8 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
 
-        // A unit box around the object's transform, in world space.
-        public Bounds bounds => transform.WorldBox(Vector3.zero, Vector3.one);
+        // A unit box around the object's transform, in world space; empty while disabled or inactive.
+        public Bounds bounds => enabled && gameObject.activeInHierarchy ? transform.WorldBox(Vector3.zero, Vector3.one) : new Bounds();
 
         public Material sharedMaterial
         {
