@@ -8,8 +8,6 @@
  * deals chop, pickaxe or pierce damage and starts the cooldown. All turrets share the static
  * overlap buffer and the fallback material.
  */
-using System;
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace HarvestTurrets

@@ -24,14 +24,6 @@ namespace Jotunn
     }
 }
 
-namespace Jotunn.Extensions
-{
-    // The plug-in imports this namespace; it uses none of its extensions.
-    internal static class ExtensionsNamespace
-    {
-    }
-}
-
 namespace Jotunn.Configs
 {
     public class PieceConfig
