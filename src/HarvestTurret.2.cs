@@ -647,7 +647,7 @@ namespace HarvestTurrets
         {
             if (HarvestTurretsPlugin.DebugLogging.Value)
             {
-                Jotunn.Logger.LogInfo($"[{"Harvest Turrets"} {Kind}] {message}");
+                Jotunn.Logger.LogInfo($"[{HarvestTurretsPlugin.PluginName} {Kind}] {message}");
             }
         }
 

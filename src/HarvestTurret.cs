@@ -961,7 +961,7 @@ namespace HarvestTurrets
         {
             // Writes only when debug logging is enabled, prefixed with the turret's kind.
             if (HarvestTurretsPlugin.DebugLogging.Value)
-                Jotunn.Logger.LogInfo($"[{"Harvest Turrets"} {Kind}] {message}");
+                Jotunn.Logger.LogInfo($"[{HarvestTurretsPlugin.PluginName} {Kind}] {message}");
         }
 
         private sealed class HarvesterTarget
