@@ -437,8 +437,7 @@ namespace HarvestTurrets
             float range = cfg.Range.Value;
             Vector3 origin = transform.position;
             int mask = HarvestTurretsPlugin.GetMask(Kind);
-            int colliderCount;
-            HarvesterTarget best = FindNearest(origin, range, mask, out colliderCount);
+            HarvesterTarget best = FindNearest(origin, range, mask, out int colliderCount);
             // Warmup is reset and the idle-log timer zeroed, so an empty scan after this target is
             // lost logs right away. Distance is measured to the resolution-time aim point.
             if (best != null)
@@ -483,14 +482,13 @@ namespace HarvestTurrets
 
         private HarvesterTarget FindNearest(Vector3 origin, float range, int mask, out int colliderCount)
         {
-            int count = CollectOverlaps(origin, range, mask);
-            colliderCount = count;
+            colliderCount = CollectOverlaps(origin, range, mask);
             HarvesterTarget best = null;
             // Starting from range² rejects candidates whose collider touches the sphere but whose
             // aim point lies outside it. A strict < keeps the first of equally near candidates.
             float bestSqr = range * range;
 
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < colliderCount; i++)
             {
                 Collider col = s_hits[i];
                 // Skips the turret's own colliders. An object with several colliders is tested
@@ -498,8 +496,7 @@ namespace HarvestTurrets
                 if (col == null || col.transform.IsChildOf(transform))
                     continue;
 
-                Vector3 aim;
-                Component damageable = ResolveDamageable(col, out aim);
+                Component damageable = ResolveDamageable(col, out Vector3 aim);
                 if (damageable == null)
                     continue;
 
