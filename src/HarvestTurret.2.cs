@@ -19,12 +19,12 @@ namespace HarvestTurrets
     {
         public int KindIndex;
 
-        private const int MaxOverlap = 512;
+        private const int InitialOverlap = 512;
         private const int OverlapCap = 2048;
         private const float ScanInterval = 0.4f;
         private const float IdleScanInterval = 2f;
 
-        private static Collider[] s_hits = new Collider[MaxOverlap];
+        private static Collider[] s_hits = new Collider[InitialOverlap];
         private static bool s_loggedSaturated;
         private static Material s_boltMaterial;
 

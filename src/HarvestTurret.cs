@@ -24,7 +24,7 @@ namespace HarvestTurrets
         /// Starting size of the shared overlap buffer. CollectOverlaps doubles it when a scan fills
         /// it, going 512, 1024, 2048, and it never grows past OverlapCap.
         /// </summary>
-        private const int MaxOverlap = 512;
+        private const int InitialOverlap = 512;
         private const int OverlapCap = 2048;
         /// <summary>
         /// Delay before the next scan, used only while no target is held: short after a scan that
@@ -37,7 +37,7 @@ namespace HarvestTurrets
         /// Static and reused by every turret's scans, and CollectOverlaps may swap it for a larger
         /// array. Its contents are meaningful only right after CollectOverlaps returns.
         /// </summary>
-        private static Collider[] s_hits = new Collider[MaxOverlap];
+        private static Collider[] s_hits = new Collider[InitialOverlap];
         /// <summary>
         /// Never reset, so the saturation warning is logged at most once for all turrets together.
         /// </summary>
